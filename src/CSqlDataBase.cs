@@ -1004,12 +1004,13 @@ namespace SharePointPerm
 
         #region Exch
 
-        public bool ExecuteAndRetrieveId(ref int iID, string strQuery)
+        public bool ExecuteAndRetrieveId(ref int iID, string strQuery, params SqlParameter[] arrParams)
         {
             m_strErrMsg = "";
             try
             {
                 SqlCommand objSqlCommand = new SqlCommand(strQuery, m_SecuritySqlConnection);
+                objSqlCommand.Parameters.AddRange(arrParams);
                 object iIdentity = objSqlCommand.ExecuteScalar();
                 if (iIdentity != null)
                 {
@@ -1019,6 +1020,7 @@ namespace SharePointPerm
             }
             catch (Exception exception)
             {
+                iID = -1;
                 m_strErrMsg = exception.Message;
                 WriteErrorLog(m_strErrMsg);
                 return false;

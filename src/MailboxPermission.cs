@@ -41,9 +41,9 @@ namespace SharePointPerm
                     case ChangePermission:
                         PermissionResult |= PermCount.ChangePermission; break;
                     case SendAs:
-                        PermissionResult = PermCount.SendAs; break;
+                        PermissionResult |= PermCount.SendAs; break;
                     case SendBehalf:
-                        PermissionResult = PermCount.sendbehalf; break;
+                        PermissionResult |= PermCount.sendbehalf; break;
 
                 }
 

@@ -194,9 +194,9 @@ namespace SharePointPerm
 
 										results = powershell.Invoke();
 
+										bHadErrors = powershell.HadErrors;
 										if (powershell.HadErrors)
 										{
-												bHadErrors = powershell.HadErrors;
 												if (powershell.Streams.Error.Count > 0)
 												{
 														var err = powershell.Streams.Error;

@@ -188,7 +188,7 @@ namespace SharePointPerm
                 if (!RoleDefList.ContainsKey(data[1]))
                 {
                     RoleDefList.Add(data[1], id);
-                    string strRecord = id.ToString() + ",'" + data[0] + "',N'" + UpdateStringBeforeInsertion(data[1]) + "',N'" + UpdateStringBeforeInsertion(data[2]) + "',N'" + UpdateStringBeforeInsertion(data[3]) + "'," + strScanID + ",0,0";
+                    string strRecord = id.ToString() + ",'" + data[0] + "','" + UpdateStringBeforeInsertion(data[1]) + "','" + UpdateStringBeforeInsertion(data[2]) + "','" + UpdateStringBeforeInsertion(data[3]) + "'," + strScanID + ",0,0";
                     m_objSqlitedb.InsertIntoDb("tblRoleDefinitionSP", strRecord);
                 }
 
@@ -262,7 +262,7 @@ namespace SharePointPerm
                 if (!UserList.ContainsKey(data[1]))
                 {
                     UserList.Add(data[1], id);
-                    string strRecord = id.ToString() + ",'" + strScanTime + "',N'" + UpdateStringBeforeInsertion(data[1]) + "','" + nIsGroup + "','" + " " + "',N'" + UpdateStringBeforeInsertion(strAllMembers) + "','" + " " + "'," + strScanID + ",' ',' ',' ',' ',' ',0,0";
+                    string strRecord = id.ToString() + ",'" + strScanTime + "','" + UpdateStringBeforeInsertion(data[1]) + "','" + nIsGroup + "','" + " " + "','" + UpdateStringBeforeInsertion(strAllMembers) + "','" + " " + "'," + strScanID + ",' ',' ',' ',' ',' ',0,0";
                     
                     m_objSqlitedb.InsertIntoDb("tblUserGroupSP", strRecord);
                 }
@@ -872,7 +872,7 @@ namespace SharePointPerm
             string strsQLUserName = strSQLUserName;
             string strESQLPassword = strSQLPassword;
             string strSQLPassword1 = DecyptString(strESQLPassword);
-            ObjSqlDB = new CSqlDataBase(strDBName, strSQLServerIP, strSQLUserName, strSQLPassword, bAuthentication, iQueryTimeOut, iConnTimeOut);
+            ObjSqlDB = new CSqlDataBase(strDBName, strSQLServerIP, strSQLUserName, strSQLPassword1, bAuthentication, iQueryTimeOut, iConnTimeOut);
             if (ObjSqlDB.m_strErrMsg.ToString() != "")
             {
                 strErr = ObjSqlDB.m_strErrMsg.ToString();

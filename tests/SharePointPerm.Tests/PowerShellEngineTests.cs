@@ -1,0 +1,36 @@
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace SharePointPerm.Tests
+{
+    public class PowerShellEngineTests
+    {
+        [Fact]
+        public void RunsScriptsAndScriptFilesInALocalRunspace()
+        {
+            using (PowerShellEngine objEngine = new PowerShellEngine())
+            {
+                string strFile = Path.GetTempFileName() + ".ps1";
+                File.WriteAllText(strFile, "param($a, $b) $a * $b");
+
+                Assert.Equal("4", objEngine.ExecuteScript("2 + 2").Single().ToString());
+                Assert.Equal("42", objEngine.ExecuteScriptFile(strFile, new object[] { 6, 7 }).Single().ToString());
+            }
+        }
+
+        [Fact]
+        public void ExecuteScriptRemoteTellsOfErrorsOfTheCallJustMade()
+        {
+            using (PowerShellEngine objEngine = new PowerShellEngine())
+            {
+                Assert.Empty(objEngine.ExecuteScriptRemote("Get-NoSuchCommand", null));
+                Assert.True(objEngine.bHadErrors);
+                Assert.Contains("Get-NoSuchCommand", objEngine.strErrMsg);
+
+                Assert.Equal("hello", objEngine.ExecuteScriptRemote("param($s) $s", new object[] { "hello" }).Single().ToString());
+                Assert.False(objEngine.bHadErrors);
+            }
+        }
+    }
+}
