@@ -7,7 +7,7 @@ namespace SharePointPerm.Tests
     public class PowerShellEngineTests
     {
         [Fact]
-        public void RunsScriptsAndScriptFilesInALocalRunspace()
+        public void RunsScriptsScriptFilesAndRemoteScriptsInALocalRunspace()
         {
             using (PowerShellEngine objEngine = new PowerShellEngine())
             {
@@ -16,14 +16,8 @@ namespace SharePointPerm.Tests
 
                 Assert.Equal("4", objEngine.ExecuteScript("2 + 2").Single().ToString());
                 Assert.Equal("42", objEngine.ExecuteScriptFile(strFile, new object[] { 6, 7 }).Single().ToString());
-            }
-        }
 
-        [Fact]
-        public void ExecuteScriptRemoteTellsOfErrorsOfTheCallJustMade()
-        {
-            using (PowerShellEngine objEngine = new PowerShellEngine())
-            {
+                // with no machine name ExecuteScriptRemote runs locally, and bHadErrors tells of the call just made
                 Assert.Empty(objEngine.ExecuteScriptRemote("Get-NoSuchCommand", null));
                 Assert.True(objEngine.bHadErrors);
                 Assert.Contains("Get-NoSuchCommand", objEngine.strErrMsg);

@@ -9,9 +9,17 @@ namespace SharePointPerm.Tests
     {
         private static readonly string[] arrObjects = { "Demo", "Documents", "Reports", "Tasks", "q3.xlsx", "readme.txt", "task1.txt" };
 
-        private static Dictionary<string, string> Permissions(string strDb)
+        /// <summary>
+        /// One row for each web, list, folder and file of the sample site, each with its own or inherited permissions
+        /// </summary>
+        private static void AssertEveryObject(string strDb, string strSubWeb)
         {
-            return Site.Query(strDb, "SELECT ITEM_NAME, PERMISSIONS FROM All_Records").ToDictionary(r => r[0], r => r[1].Replace(" ", ""));
+            Dictionary<string, string> perms = Site.Query(strDb, "SELECT ITEM_NAME, PERMISSIONS FROM All_Records").ToDictionary(r => r[0], r => r[1].Replace(" ", ""));
+            Assert.Equal(arrObjects.Append(strSubWeb).OrderBy(s => s), perms.Keys.OrderBy(s => s));
+            Assert.Equal("AliceAdmin,FullControl;#DemoMembers,Read;", perms["readme.txt"]);
+            Assert.Equal("Bob,Read;", perms["q3.xlsx"]);
+            Assert.Equal("Bob,FullControl;", perms["task1.txt"]);
+            Assert.Equal(5, Site.Query(strDb, "SELECT * FROM tblParentPathSP").Count);
         }
 
         [Fact]
@@ -21,12 +29,7 @@ namespace SharePointPerm.Tests
 
             Assert.Equal("", Site.Scan(false, "DEMO\\alice", strDb, Site.strUrl));
 
-            Dictionary<string, string> perms = Permissions(strDb);
-            Assert.Equal(arrObjects.Append("team").OrderBy(s => s), perms.Keys.OrderBy(s => s));
-            Assert.Equal("AliceAdmin,FullControl;#DemoMembers,Read;", perms["readme.txt"]);
-            Assert.Equal("Bob,Read;", perms["q3.xlsx"]);
-            Assert.Equal("Bob,FullControl;", perms["task1.txt"]);
-            Assert.Equal(5, Site.Query(strDb, "SELECT * FROM tblParentPathSP").Count);
+            AssertEveryObject(strDb, "team");
             Assert.Equal(new[] { "Full Control", "Read" }, Site.Query(strDb, "SELECT NAME FROM tblRoleDefinitionSP ORDER BY NAME").Select(r => r[0]));
             Assert.Equal(new[] { "Alice Admin", "Bob", "Demo Members" }, Site.Query(strDb, "SELECT Name FROM tblUserGroupSP ORDER BY Name").Select(r => r[0]));
         }
@@ -47,13 +50,8 @@ namespace SharePointPerm.Tests
 
             Assert.Equal("", Site.Scan(true, "alice@demo.test", strDb, Site.strUrl));
 
-            Dictionary<string, string> perms = Permissions(strDb);
-            Assert.Equal(arrObjects.Append("Team").OrderBy(s => s), perms.Keys.OrderBy(s => s));
-            Assert.Equal("AliceAdmin,FullControl;#DemoMembers,Read;", perms["readme.txt"]);
-            Assert.Equal("Bob,Read;", perms["q3.xlsx"]);
-            Assert.Equal("Bob,FullControl;", perms["task1.txt"]);
+            AssertEveryObject(strDb, "Team");
             Assert.Equal("20480", Site.Query(strDb, "SELECT SIZE FROM All_Records WHERE ITEM_NAME = 'q3.xlsx'")[0][0]);
-            Assert.Equal(5, Site.Query(strDb, "SELECT * FROM tblParentPathSP").Count);
         }
 
         [Theory]
@@ -93,6 +91,8 @@ namespace SharePointPerm.Tests
             Assert.StartsWith("No valid site found at " + Site.strMissingUrl, strErr);
             Assert.False(objEnded.IsSet);
 
+            // InitSetting and StartScan set up the scan that RunScan runs in the background
+            Site.Scan(true, "alice@demo.test", Site.NewLocalDb(), Site.strUrl);
             Assert.True(objScan.RunScan(Site.strUrl, "alice@demo.test", "password", ref strErr));
             Assert.True(objEnded.Wait(30000));
         }
