@@ -84,7 +84,7 @@ namespace SharePointPerm
 
                 if (bUpdateDB)
                 {
-                    ProccessSiteCollection(objRootWeb);
+                    RecordSiteCollection(objRootWeb);
                 }
                 AddObject(new SPSecurableObject { PermInfo = "" }, objRootWeb, objRootWeb, SPSecurableObjectTypes.Web, objRootWeb.Title, objRootWeb.Url, objRootWeb.LastItemModifiedDate, worker);
 
@@ -109,7 +109,7 @@ namespace SharePointPerm
         /// <summary>
         /// Records the site collection, its role definitions and its users and groups
         /// </summary>
-        private void ProccessSiteCollection(Web objRootWeb)
+        private void RecordSiteCollection(Web objRootWeb)
         {
             int nScanId = Convert.ToInt32(Globals.strScanID);
             int id = -1;
