@@ -127,7 +127,7 @@ namespace SharePointPerm
                 id = -1;
                 sqldb.ExecuteAndRetrieveId(ref id, "EXECUTE [dbo].[sp_GetRoleDefIDSP] @ID, @NAME, @BASEPERMISSIONS, @TYPE, @SCAN_ID",
                     new SqlParameter("@ID", objRoleDef.Id.ToString()), new SqlParameter("@NAME", objRoleDef.Name),
-                    new SqlParameter("@BASEPERMISSIONS", objRoleDef.BasePermissions.ToString()), new SqlParameter("@TYPE", objRoleDef.RoleTypeKind.ToString()),
+                    new SqlParameter("@BASEPERMISSIONS", objRoleDef.BasePermissions), new SqlParameter("@TYPE", objRoleDef.RoleTypeKind),
                     new SqlParameter("@SCAN_ID", nScanId));
                 if (!Globals.RoleDefList.ContainsKey(objRoleDef.Name))
                 {

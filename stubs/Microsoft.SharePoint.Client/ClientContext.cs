@@ -42,17 +42,16 @@ namespace Microsoft.SharePoint.Client
             if (objSite.ValueKind == JsonValueKind.Undefined)
                 throw new WebException("The remote server returned an error: (404) Not Found.");
 
-            ClientObjectCollection<User> objUsers = Web.SiteUsers;
             foreach (JsonElement objUserJson in Array(objSite, "Users"))
             {
                 User objUser = new User { Title = Text(objUserJson, "Name"), LoginName = Text(objUserJson, "LoginName") };
                 objUser.IsSiteAdmin = objUserJson.TryGetProperty("IsSiteAdmin", out JsonElement objAdmin) && objAdmin.GetBoolean();
-                objUsers.m_Items.Add(objUser);
+                Web.SiteUsers.m_Items.Add(objUser);
                 m_Principals[objUser.Title] = objUser;
             }
 
             string strUserName = Credentials?.GetCredential(new Uri(m_strUrl), "Basic")?.UserName;
-            User objCurrentUser = objUsers.FirstOrDefault(u => string.Equals(u.LoginName, strUserName, StringComparison.OrdinalIgnoreCase));
+            User objCurrentUser = Web.SiteUsers.FirstOrDefault(u => string.Equals(u.LoginName, strUserName, StringComparison.OrdinalIgnoreCase));
             if (objCurrentUser == null)
                 throw new WebException("The remote server returned an error: (401) Unauthorized.");
 
