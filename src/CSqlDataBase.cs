@@ -77,9 +77,9 @@ namespace SharePointPerm
                 result = true;
 
             }
-            catch (Exception)
+            catch (Exception exception)
             {
-
+                m_strErrMsg = exception.Message;
             }
 
             return result;
@@ -134,9 +134,9 @@ namespace SharePointPerm
                     bFolderTableSuccess = true;
                 }
             }
-            catch (Exception )
+            catch (Exception exception)
             {
-
+                m_strErrMsg = exception.Message;
             }
         }
 
@@ -395,7 +395,7 @@ namespace SharePointPerm
 						END
 					ELSE
 					BEGIN
-						UPDATE dbo.tblSiteCollectionSP SET SPNAME = @SPNAME, TYPE= @TYPE WHERE SCAN_ID = @SCAN_ID
+						UPDATE dbo.tblSiteCollectionSP SET SPNAME = @SPNAME, TYPE= @TYPE WHERE SCAN_ID = @SCAN_ID AND SPNAME_ID = @SPNAME_ID
 					END
 					SELECT @SPNAME_ID
 				END";

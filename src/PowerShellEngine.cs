@@ -70,27 +70,31 @@ namespace SharePointPerm
 
 				private Runspace GetOrCreateLocalRunspace()
 				{
+						Runspace runspace = null;
 						try
 						{
 								// First check if we have a runspace cached already for re-use, and
 								// if not then create it.
 								if (!_runspaceCache.ContainsKey("localhost"))
 								{
-										Runspace runspace = RunspaceFactory.CreateRunspace();
+										runspace = RunspaceFactory.CreateRunspace();
 										runspace.Open();
 										_runspaceCache.Add("localhost", runspace);
 								}
 						}
 						catch (Exception elocal)
 						{
+								runspace?.Dispose();
 								if (!strErrMsg.Contains(elocal.Message))
 										strErrMsg += elocal.Message;
+								throw;
 						}
 						return _runspaceCache["localhost"];
 				}
 
 				private Runspace GetOrCreateRunspace(string machineAddress)
 				{
+						Runspace runspace = null;
 						try
 						{
 								// PowerShell doesn't like empty / null values for machine address. 
@@ -112,15 +116,17 @@ namespace SharePointPerm
 										{
 												ComputerName = machineAddress
 										};
-										Runspace runspace = RunspaceFactory.CreateRunspace(connectionInfo);
+										runspace = RunspaceFactory.CreateRunspace(connectionInfo);
 										runspace.Open();
 										_runspaceCache.Add(machineAddress, runspace);
 								}
 						}
 						catch (Exception e)
 						{
+								runspace?.Dispose();
 								if (!strErrMsg.Contains(e.Message))
 										strErrMsg += e.Message;
+								throw;
 						}
 
 						return _runspaceCache[machineAddress];
@@ -128,6 +134,7 @@ namespace SharePointPerm
 
 				private Runspace GetOrCreateRemoteRunspace(string machineAddress, string UserName, string Pwd)
 				{
+						Runspace runspace = null;
 						try
 						{
 								// PowerShell doesn't like empty / null values for machine address. 
@@ -157,15 +164,17 @@ namespace SharePointPerm
 												ComputerName = machineAddress,
 												Credential = credential
 										};
-										Runspace runspace = RunspaceFactory.CreateRunspace(connectionInfo);
+										runspace = RunspaceFactory.CreateRunspace(connectionInfo);
 										runspace.Open();
 										_runspaceCache.Add(machineAddress, runspace);
 								}
 						}
 						catch (Exception e)
 						{
+								runspace?.Dispose();
 								if (!strErrMsg.Contains(e.Message))
 										strErrMsg += e.Message;
+								throw;
 						}
 						return _runspaceCache[machineAddress];
 				}
@@ -209,6 +218,7 @@ namespace SharePointPerm
 						}
 						catch (Exception e)
 						{
+								bHadErrors = true;
 								if (!strErrMsg.Contains(e.Message))
 										strErrMsg += e.Message;
 						}
@@ -222,7 +232,7 @@ namespace SharePointPerm
 								// Dispose of the runspaces.
 								foreach (var runspace in _runspaceCache)
 								{
-										runspace.Value.Close();
+										runspace.Value.Dispose();
 								}
 
 								_runspaceCache.Clear();

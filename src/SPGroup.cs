@@ -10,7 +10,7 @@ namespace SharePointPerm
         public int id { get; set; }
         public string Members { get; set; }
         public Microsoft.SharePoint.Client.Utilities.PrincipalType Type { get; set; }
-        public List<SPUser> Users;
+        public List<SPUser> Users = new List<SPUser>();
         #region Clone funcs
 
         public object Clone()
@@ -32,7 +32,7 @@ namespace SharePointPerm
             set;
         }
 
-        public List<SPUser> Users;
+        public List<SPUser> Users = new List<SPUser>();
         #endregion
 
         #region Clone funcs

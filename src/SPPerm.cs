@@ -136,8 +136,8 @@ namespace SharePointPerm
         {
             bool bRet = true;
             string test = "";
-            test = string.Format("$site = Get-SPSite \"{0}\"", strSite);
-            Collection<PSObject> results = psEngine.ExecuteScriptRemote(test, null, strSPName, strSPUsername, strSPPassword);
+            test = "$site = Get-SPSite $args[0]";
+            Collection<PSObject> results = psEngine.ExecuteScriptRemote(test, new object[] { strSite }, strSPName, strSPUsername, strSPPassword);
             if (results.Count <= 0 && psEngine.bHadErrors)
             {
                 strErr = psEngine.strErrMsg;
@@ -150,7 +150,7 @@ namespace SharePointPerm
             bool bRet = true;
             string test = "";
 
-            test = string.Format("$site = Get-SPSite \"{0}\"", Object.ObjectUrl);
+            test = "$site = Get-SPSite $args[0]";
             test = test + "\r\nforeach($Web in $site.AllWebs)";
             test = test + "\r\n{";
             test = test + "\r\nif($Web.IsRootWeb)";
@@ -162,7 +162,7 @@ namespace SharePointPerm
             test = test + "\r\n}";
             test = test + "\r\n}";
 
-           Collection<PSObject> results = psEngine.ExecuteScriptRemote(test, null, strSPName, strSPUsername, strSPPassword);
+           Collection<PSObject> results = psEngine.ExecuteScriptRemote(test, new object[] { Object.ObjectUrl }, strSPName, strSPUsername, strSPPassword);
             if (results.Count <= 0 && psEngine.bHadErrors)
             {
                 strErr = psEngine.strErrMsg;
@@ -201,7 +201,7 @@ namespace SharePointPerm
             string test = "";
 
 
-            test = string.Format("$site = Get-SPSite \"{0}\"", Object.ObjectUrl);
+            test = "$site = Get-SPSite $args[0]";
             test = test + "\r\nforeach($user1 in $site.RootWeb.SiteUsers)";
             test = test + "\r\n{";
             test = test + "\r\n\"USER`t $($user1.Name)\"";
@@ -216,7 +216,7 @@ namespace SharePointPerm
             test = test + "\r\n\"GROUP`t$($sitegroup.Name)`t$($Users)\"";
             test = test + "\r\n}";
 
-            Collection<PSObject> results = psEngine.ExecuteScriptRemote(test, null, strSPName, strSPUsername, strSPPassword);
+            Collection<PSObject> results = psEngine.ExecuteScriptRemote(test, new object[] { Object.ObjectUrl }, strSPName, strSPUsername, strSPPassword);
             if (results.Count <= 0 && psEngine.bHadErrors)
             {
                 strErr = psEngine.strErrMsg;
@@ -399,6 +399,7 @@ namespace SharePointPerm
             long nReturn = 0;
             IntPtr pStr = Marshal.StringToHGlobalUni(obj.ObjectUrl);
             uint lngStringChksum = CalculateChecksum(pStr, obj.ObjectUrl.Length);
+            Marshal.FreeHGlobal(pStr);
 
             nReturn = MakeLong(Object.SiteCollectionID, (int)lngStringChksum);
             obj.CurrentID = nReturn;
@@ -642,7 +643,7 @@ namespace SharePointPerm
         {
             try
             {
-                str.Trim();
+                str = str.Trim();
                 str = str.Replace("'", "''");
                 return str;
             }
@@ -661,14 +662,14 @@ namespace SharePointPerm
             {
                 case SPSecurableObjectTypes.Web:
                     ///////////////This will get the web and sub webs in the format "TYPE`tUrl`tPermissions with comma seperated users ; seperated roles"
-                    strScript = string.Format("$site = Get-SPWeb \"{0}\"", Object.ObjectUrl);
+                    strScript = "$site = Get-SPWeb $args[0]";
                     strScript = strScript + "\r\n GetUserAccess -Item $site -ItemType 0";
                     strScript = strScript + "\r\nforeach($Web in $site.Webs)";
                     strScript = strScript + "\r\n{";
                     strScript = strScript + "\r\n\"WEBS`t$($Web.Url)\"";
                     strScript = strScript + "\r\n}";
 
-                    Collection<PSObject> webScanResults = psEngine.ExecuteScriptRemote(strScript, null, strSPName, strSPUsername, strSPPassword);
+                    Collection<PSObject> webScanResults = psEngine.ExecuteScriptRemote(strScript, new object[] { Object.ObjectUrl }, strSPName, strSPUsername, strSPPassword);
                     //Display the results from the script that was executed on the remote runspace.
                     foreach (PSObject psObject in webScanResults)
                     {
@@ -705,7 +706,7 @@ namespace SharePointPerm
                     //////At this point all webs have been entered into the stack so we can go to the immediate next phase
                     Object.nDepth = Object.nDepth + 1;
                     ////////////////This will get all the lists in the web
-                    strScript = string.Format("$web = Get-SPWeb \"{0}\"", Object.ObjectUrl);
+                    strScript = "$web = Get-SPWeb $args[0]";
                     
                     strScript = strScript + "\r\nforeach($List in $web.lists)";
                     
@@ -716,7 +717,7 @@ namespace SharePointPerm
                     strScript = strScript + "\r\n GetUserAccess -Item $List -ItemType 1";
                     strScript = strScript + "\r\n}";
                     strScript = strScript + "\r\n}";
-                    Collection<PSObject> docScanResults = psEngine.ExecuteScriptRemote(strScript, null, strSPName, strSPUsername, strSPPassword);
+                    Collection<PSObject> docScanResults = psEngine.ExecuteScriptRemote(strScript, new object[] { Object.ObjectUrl }, strSPName, strSPUsername, strSPPassword);
                     foreach (PSObject psObject in docScanResults)
                     {
                         string strLine = psObject.ToString();
@@ -750,9 +751,9 @@ namespace SharePointPerm
                     break;
                 case SPSecurableObjectTypes.List:
                 case SPSecurableObjectTypes.Library:
-                    strScript = string.Format("$web = Get-SPWeb \"{0}\"", Object.WebUrl);
+                    strScript = "$web = Get-SPWeb $args[0]";
                     
-                    strScript = strScript + "\r\n $List = $web.GetList(\"" + Object.ObjectUrl + "\")";
+                    strScript = strScript + "\r\n $List = $web.GetList($args[1])";
                     strScript = strScript + "\r\n $spqQuery = New-Object Microsoft.SharePoint.SPQuery";
                     strScript = strScript + "\r\n $spqQuery.Query = \"@<View><ViewFields><FieldRef Name='Title'/></ViewFields></View>\"";
                     strScript = strScript + "\r\n $splListItems = $List.GetItems($spqQuery) ";
@@ -773,7 +774,7 @@ namespace SharePointPerm
                     strScript = strScript + "\r\n     }";
                     strScript = strScript + "\r\n  }";
 
-                    Collection<PSObject> listScanResults = psEngine.ExecuteScriptRemote(strScript, null, strSPName, strSPUsername, strSPPassword);
+                    Collection<PSObject> listScanResults = psEngine.ExecuteScriptRemote(strScript, new object[] { Object.WebUrl, Object.ObjectUrl }, strSPName, strSPUsername, strSPPassword);
                     foreach (PSObject psObject in listScanResults)
                     {
                         string strLine = psObject.ToString();
@@ -797,12 +798,12 @@ namespace SharePointPerm
                     }
                     break;
                 case SPSecurableObjectTypes.Folder:
-                    strScript = string.Format("$web = Get-SPWeb \"{0}\"", Object.WebUrl);
+                    strScript = "$web = Get-SPWeb $args[0]";
                     
-                    strScript = strScript + "\r\n $List = $web.GetList(\"" + Object.ListUrl + "\")";
+                    strScript = strScript + "\r\n $List = $web.GetList($args[1])";
                     strScript = strScript + "\r\n $spqQuery = New-Object Microsoft.SharePoint.SPQuery";
                     strScript = strScript + "\r\n $spqQuery.Query = \"@<View><ViewFields><FieldRef Name='Title'/></ViewFields></View>\"";
-                    strScript = strScript + "\r\n $spqQuery.Folder = $web.GetFolder(\"" + Object.ObjectUrl + "\")";
+                    strScript = strScript + "\r\n $spqQuery.Folder = $web.GetFolder($args[2])";
                     strScript = strScript + "\r\n $splListItems = $List.GetItems($spqQuery) ";
                     strScript = strScript + "\r\n foreach ($Item in $splListItems) ";
                     strScript = strScript + "\r\n { ";
@@ -821,7 +822,7 @@ namespace SharePointPerm
                     strScript = strScript + "\r\n     }";
                     strScript = strScript + "\r\n  }";
 
-                    Collection<PSObject> folderScanResults = psEngine.ExecuteScriptRemote(strScript, null, strSPName, strSPUsername, strSPPassword);
+                    Collection<PSObject> folderScanResults = psEngine.ExecuteScriptRemote(strScript, new object[] { Object.WebUrl, Object.ListUrl, Object.ObjectUrl }, strSPName, strSPUsername, strSPPassword);
                     foreach (PSObject psObject in folderScanResults)
                     {
                         string strLine = psObject.ToString();
@@ -884,8 +885,8 @@ namespace SharePointPerm
             PowerShellEngine psutil = new PowerShellEngine();
             string strScript = "Enable-PSRemoting -Force";
             psutil.ExecuteScriptRemote(strScript, null, null, null, null);
-            strScript = "Set-Item WSMan:localhost\\Client\\trustedhosts -Value * -Force";
-            psutil.ExecuteScriptRemote(strScript, null, null, null, null);
+            strScript = "Set-Item WSMan:localhost\\Client\\trustedhosts -Value $args[0] -Force";
+            psutil.ExecuteScriptRemote(strScript, new object[] { strSPName }, null, null, null);
             strScript = "Set-Item WSMan:\\localhost\\Shell\\MaxMemoryPerShellMB 1024 -Force";
             psutil.ExecuteScriptRemote(strScript, null, null, null, null);
             strScript = "Set-Service WinRM -StartMode Automatic";
@@ -970,8 +971,8 @@ namespace SharePointPerm
             else
             {
                 ExecutePSCommand();
-                string strConn = "Set-Item WSMan:localhost\\Client\\trustedhosts -Value * -Force";
-                psEngine.ExecuteScriptRemote(strConn, null, strSPName, strSPUsername, strSPPassword);
+                string strConn = "Set-Item WSMan:localhost\\Client\\trustedhosts -Value $args[0] -Force";
+                psEngine.ExecuteScriptRemote(strConn, new object[] { strSPName }, strSPName, strSPUsername, strSPPassword);
                 strConn = "Set-Item WSMan:\\localhost\\Shell\\MaxMemoryPerShellMB 1024 -Force";
                 psEngine.ExecuteScriptRemote(strConn, null, strSPName, strSPUsername, strSPPassword);
                 strConn = "Set-Service WinRM -StartMode Automatic";
@@ -995,6 +996,7 @@ namespace SharePointPerm
                 }
                 if (!bAccesed)
                 {
+                    m_objSqlitedb.CloseConnection();
                     return strErr;
                 }
                 if (ObjSqlDB.IsOpen())
@@ -1091,11 +1093,11 @@ namespace SharePointPerm
                             + "                                    {$ItemTitle = $Item.Name}\r\n"
                             + "                                    else{$ItemTitle = $Item.Title}\r\n"
                             + "                                    $ItemUrl = \"$($Item.Web.Url)/$($Item.Url)\"\r\n"
-                            + "                                    $modifiedDate = [datetime]$Item.Versions[\"Modified\"];\r\n"
+                            + "                                    $modifiedDate = [datetime]$Item[\"Modified\"];\r\n"
                             + "                                    $modifiedDate = GetLocalTime($modifiedDate);\r\n"
                             + "                                    $modifiedDate = $modifiedDate.ToString(\"yyyy-MM-ddTHH:mm:ss\")\r\n"
                             + "                                    $Size = ($item.file).length\r\n"
-                            + "                                    $Guid = $Item.Versions[\"UniqueId\"];\r\n"
+                            + "                                    $Guid = $Item[\"UniqueId\"];\r\n"
                             + "                                }\r\n"
                             + "                                if($Item.HasUniqueRoleAssignments -eq $True)\r\n"
                             + "\t                            {\r\n"

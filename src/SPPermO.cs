@@ -74,7 +74,7 @@ namespace SharePointPerm
 
             bgwSaveDataWork = new BackgroundWorker();
             bgwSaveDataWork.DoWork += new DoWorkEventHandler(bgwSaveDataWork_DoWork);
-            bgwSiteDataWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(bgwSaveDataWork_RunWorkerCompleted);
+            bgwSaveDataWork.RunWorkerCompleted += new RunWorkerCompletedEventHandler(bgwSaveDataWork_RunWorkerCompleted);
         }
         #endregion
 

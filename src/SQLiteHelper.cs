@@ -25,7 +25,7 @@ namespace SharePointPerm
         {
             if ( disposing )
             {
-                sql_con.Dispose();
+                sql_con?.Dispose();
             }
         }
 
@@ -60,6 +60,7 @@ namespace SharePointPerm
         {
             try
             {
+                sql_cmd?.Dispose();
                 sql_cmd = sql_con.CreateCommand();
                 sql_cmd.CommandText = txtQuery;
                 sql_cmd.ExecuteNonQuery();

@@ -10,9 +10,11 @@ namespace SharePointPerm
 				{
 						// Serialize to the specified XML Path 
 						XmlSerializer serializer = new XmlSerializer(typeof(SPSecurableObject));
-						TextWriter xmlWriter = new StreamWriter(FilePath, false);
-						serializer.Serialize(xmlWriter, Object);
-						xmlWriter.Close();
+						using (TextWriter xmlWriter = new StreamWriter(FilePath, false))
+						{
+								serializer.Serialize(xmlWriter, Object);
+								xmlWriter.Close();
+						}
 				}
 
 				public static SPSecurableObject LoadFromXml(string FilePath)
@@ -20,9 +22,11 @@ namespace SharePointPerm
 						SPSecurableObject Settings = new SPSecurableObject();
 
 						XmlSerializer serializer = new XmlSerializer(typeof(SPSecurableObject));
-						TextReader xmlWriter = new StreamReader(FilePath);
-						Settings = (SPSecurableObject)serializer.Deserialize(xmlWriter);
-						xmlWriter.Close();
+						using (TextReader xmlWriter = new StreamReader(FilePath))
+						{
+								Settings = (SPSecurableObject)serializer.Deserialize(xmlWriter);
+								xmlWriter.Close();
+						}
 
 						return Settings;
 				}

@@ -123,6 +123,10 @@ namespace SharePointPerm.Tests
             Assert.NotSame(objUser, objGroupsCopy.SiteGroups[0].Users[0]);
             Assert.NotSame(objUser, objCGroupCopy.Users[0]);
             Assert.Equal("Bob", objCGroupCopy.Users[0].DisplayName);
+
+            // a group whose users were never set clones with none
+            Assert.Empty(((SPMember)new SPMember { Group = new SPGroup { GroupName = "Owners" } }.Clone()).Group.Users);
+            Assert.Empty(((SPCGroup)new SPCGroup { GroupName = "Owners" }.Clone()).Users);
         }
     }
 }

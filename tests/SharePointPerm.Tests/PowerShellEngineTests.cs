@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -24,6 +25,12 @@ namespace SharePointPerm.Tests
 
                 Assert.Equal("hello", objEngine.ExecuteScriptRemote("param($s) $s", new object[] { "hello" }).Single().ToString());
                 Assert.False(objEngine.bHadErrors);
+
+                // a machine that can't be reached is an error of its own, not a missing runspace
+                Assert.Empty(objEngine.ExecuteScriptRemote("2 + 2", null, "sharepoint.invalid", "DEMO\\alice", "password"));
+                Assert.True(objEngine.bHadErrors);
+                Assert.DoesNotContain("dictionary", objEngine.strErrMsg);
+                Assert.IsNotType<KeyNotFoundException>(Record.Exception(() => objEngine.ExecuteScript("2 + 2", null, "sharepoint.invalid")));
             }
         }
     }

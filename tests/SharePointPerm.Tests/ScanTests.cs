@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -7,7 +8,7 @@ namespace SharePointPerm.Tests
 {
     public class ScanTests
     {
-        private static readonly string[] arrObjects = { "Demo", "Documents", "Reports", "Tasks", "q3.xlsx", "readme.txt", "task1.txt" };
+        private static readonly string[] arrObjects = { "Demo", "Documents", "Reports", "Tasks", "Costs $USD", "q3.xlsx", "readme.txt", "task1.txt", "rates.txt" };
 
         /// <summary>
         /// One row for each web, list, folder and file of the sample site, each with its own or inherited permissions
@@ -19,7 +20,8 @@ namespace SharePointPerm.Tests
             Assert.Equal("AliceAdmin,FullControl;#DemoMembers,Read;", perms["readme.txt"]);
             Assert.Equal("Bob,Read;", perms["q3.xlsx"]);
             Assert.Equal("Bob,FullControl;", perms["task1.txt"]);
-            Assert.Equal(5, Site.Query(strDb, "SELECT * FROM tblParentPathSP").Count);
+            Assert.Equal("Bob,FullControl;", perms["rates.txt"]);
+            Assert.Equal(6, Site.Query(strDb, "SELECT * FROM tblParentPathSP").Count);
         }
 
         [Fact]
@@ -30,6 +32,9 @@ namespace SharePointPerm.Tests
             Assert.Equal("", Site.Scan(false, "DEMO\\alice", strDb, Site.strUrl));
 
             AssertEveryObject(strDb, "team");
+            // a file's modified date is its item's Modified field, in the server's time zone
+            Assert.Equal(TimeZoneInfo.ConvertTimeFromUtc(new DateTime(2026, 11, 6, 12, 0, 0), TimeZoneInfo.Local).ToString("yyyy-MM-ddTHH:mm:ss"),
+                Site.Query(strDb, "SELECT LAST_ACCESS_DATE_TIME FROM All_Records WHERE ITEM_NAME = 'q3.xlsx'")[0][0]);
             Assert.Equal(new[] { "Full Control", "Read" }, Site.Query(strDb, "SELECT NAME FROM tblRoleDefinitionSP ORDER BY NAME").Select(r => r[0]));
             Assert.Equal(new[] { "Alice Admin", "Bob", "Demo Members" }, Site.Query(strDb, "SELECT Name FROM tblUserGroupSP ORDER BY Name").Select(r => r[0]));
         }

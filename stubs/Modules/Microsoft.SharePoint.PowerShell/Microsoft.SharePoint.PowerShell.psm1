@@ -16,6 +16,12 @@ namespace Microsoft.SharePoint
         public string Query;
         public object Folder;
     }
+
+    public class SPListItem
+    {
+        public System.Collections.Hashtable Fields = new System.Collections.Hashtable();
+        public object this[string strFieldName] { get { return Fields[strFieldName]; } }
+    }
 }
 '@
 }
@@ -39,12 +45,14 @@ function Add-Security($Object, $Json, $Site)
 function New-ListItem($Json, $RelativeUrl, $List, $Web, $Site)
 {
     $Site.ItemCount++
-    $Item = [pscustomobject]@{
+    $Item = [Microsoft.SharePoint.SPListItem]::new()
+    $Item.Fields['Modified'] = Get-Modified $Json
+    $Item.Fields['UniqueId'] = [guid]::NewGuid()
+    $Item | Add-Member -NotePropertyMembers ([ordered]@{
         Name = $Json.Name; Title = $Json.Name; FileSystemObjectType = $Json.Type; Url = $RelativeUrl; ID = $Site.ItemCount
         Web = $Web; ParentList = $List; Owner = $Json.Owner
-        Versions = @{ Modified = Get-Modified $Json; UniqueId = [guid]::NewGuid() }
         File = $(if ($Json.Type -eq 'File') { [pscustomobject]@{ Length = [long]$Json.Size } })
-    }
+    })
     Add-Security $Item $Json $Site
     $Item | Add-Member Items @(foreach ($Child in $Json.Items) { New-ListItem $Child "$RelativeUrl/$($Child.Name)" $List $Web $Site })
     if ($Json.Type -eq 'Folder') { $Web.Folders["$($Web.Url)/$RelativeUrl"] = $Item }
@@ -74,7 +82,8 @@ function New-Web($Json, $Url, $Site, $IsRoot)
         $List
     })
     $Web | Add-Member -MemberType ScriptMethod -Name GetList -Value { param($ListUrl) $this.Lists | Where-Object { "$($this.Url)/$($_.RootFolder.Url)" -eq $ListUrl } }
-    $Web | Add-Member -MemberType ScriptMethod -Name GetFolder -Value { param($FolderUrl) $this.Folders[$FolderUrl] }
+    # a folder URL that the web lacks gives a folder that does not exist, with no items
+    $Web | Add-Member -MemberType ScriptMethod -Name GetFolder -Value { param($FolderUrl) if ($this.Folders[$FolderUrl]) { $this.Folders[$FolderUrl] } else { [pscustomobject]@{ Items = @() } } }
     $Web
 }
 
