@@ -1085,15 +1085,15 @@ namespace SharePointPerm
 
         internal void CleanOldRecords(string strScanID, string strScanTime)
         {
-            string strSite = "delete from tblItemSP where SCAN_ID = N'" + EscapeSqlLiteral(strScanID) + "' and SCAN_TIME <> '" + EscapeSqlLiteral(strScanTime) + "'";
+            string strQuery = "delete from tblItemSP where SCAN_ID = N'" + EscapeSqlLiteral(strScanID) + "' and SCAN_TIME <> '" + EscapeSqlLiteral(strScanTime) + "'";
 
-            this.ExecuteQuery(strSite);
+            this.ExecuteQuery(strQuery);
 
-            strSite = "delete from tblContainerSP where  SCAN_ID = N'" + EscapeSqlLiteral(strScanID) + "' and SCAN_TIME <> '" + EscapeSqlLiteral(strScanTime) + "'";
+            strQuery = "delete from tblContainerSP where  SCAN_ID = N'" + EscapeSqlLiteral(strScanID) + "' and SCAN_TIME <> '" + EscapeSqlLiteral(strScanTime) + "'";
 
-            this.ExecuteQuery(strSite);
+            this.ExecuteQuery(strQuery);
 
-            strSite = "delete from tblUserGroupSP where SCAN_ID = N'" + EscapeSqlLiteral(strScanID) + "' and SCAN_TIME <> '" + EscapeSqlLiteral(strScanTime) + "'";
+            strQuery = "delete from tblUserGroupSP where SCAN_ID = N'" + EscapeSqlLiteral(strScanID) + "' and SCAN_TIME <> '" + EscapeSqlLiteral(strScanTime) + "'";
         }
 
         private static string EscapeSqlLiteral(string strValue)

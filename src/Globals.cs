@@ -245,30 +245,30 @@ namespace SharePointPerm
 
 
         //Fill datatable
-        public static int CreateDataTable(ref DataTable m_datatable, object[] strData)
+        public static int CreateDataTable(ref DataTable objDataTable, object[] objData)
         {
             int Count = 0;
 
             try
             {
-                if (m_datatable == null)
+                if (objDataTable == null)
                 {
-                    m_datatable = new DataTable();
+                    objDataTable = new DataTable();
                 }
 
-                if (m_datatable.Columns.Count == 0)
+                if (objDataTable.Columns.Count == 0)
                 {
-                    for (int i = 0; i < strData.Count(); i++)
+                    for (int i = 0; i < objData.Count(); i++)
                     {
-                        m_datatable.Columns.Add(new DataColumn());
+                        objDataTable.Columns.Add(new DataColumn());
                     }
                 }
 
-                var row = m_datatable.NewRow();
-                row.ItemArray = strData;
+                var row = objDataTable.NewRow();
+                row.ItemArray = objData;
 
-                m_datatable.Rows.Add(row);
-                Count = m_datatable.Rows.Count;
+                objDataTable.Rows.Add(row);
+                Count = objDataTable.Rows.Count;
             }
             catch (Exception ex)
             {
@@ -284,7 +284,7 @@ namespace SharePointPerm
         /// </summary>
         /// <returns>true if the record could not be queued for bulk insertion</returns>
         public static bool PrepareBulkInsertion(int iSpServerID, long nParentPathId,
-            string stringItemName, string strFullItemName, int m_iScanID, int iFtype, bool bEveryone, bool bInherentenceBroken, int iOwnerid, int iInheritedId, int nSizeOrType,
+            string stringItemName, string strFullItemName, int iScanID, int iFtype, bool bEveryone, bool bInherentenceBroken, int iOwnerid, int iInheritedId, int nSizeOrType,
              int nTotalPermStringID, int iDepth,
             long iCurrentId, DateTime dtLastAccessDateTime)
         {
@@ -297,18 +297,18 @@ namespace SharePointPerm
                 //Insert into Db
                 short nEveryone;
                 short nInheritance;
-                bool isItFile;
+                bool bIsFolder;
 
                 nEveryone = Convert.ToInt16(bEveryone);
                 nInheritance = Convert.ToInt16(bInherentenceBroken);
 
-                isItFile = false;
+                bIsFolder = false;
                 if (iFtype == 1)
-                    isItFile = true;
+                    bIsFolder = true;
 
                 if (iInheritedId == -1 || nTotalPermStringID == -1 || nParentPathId == -1
                     || iOwnerid == -1 || iCurrentId == -1
-                    || m_iSpServerID == -1 || m_iScanID == -1
+                    || m_iSpServerID == -1 || iScanID == -1
                 )
                 {
                     bInsertionFailed = true;
@@ -324,7 +324,7 @@ namespace SharePointPerm
                             iSpServerID,
                             nParentPathId, //nParentPathId,
                             stringItemName,
-                            m_iScanID,
+                            iScanID,
                             dtLastAccessDateTime,
                             nEveryone,
                             nInheritance,
@@ -342,7 +342,7 @@ namespace SharePointPerm
                     };
                     int nRowCountFolder = 0, nRowCountFile = 0, nRowCountTotal = 0;
 
-                    if (isItFile)
+                    if (bIsFolder)
                     {
                         nRowCountFolder = CreateDataTable(ref m_objFolderTable, objData);
                         if (m_objFileTable != null)

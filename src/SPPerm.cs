@@ -135,9 +135,9 @@ namespace SharePointPerm
         public bool ISAccessSP(string strSite, ref string strErr)
         {
             bool bRet = true;
-            string test = "";
-            test = "$site = Get-SPSite $args[0]";
-            Collection<PSObject> results = psEngine.ExecuteScriptRemote(test, new object[] { strSite }, strSPName, strSPUsername, strSPPassword);
+            string strScript = "";
+            strScript = "$site = Get-SPSite $args[0]";
+            Collection<PSObject> results = psEngine.ExecuteScriptRemote(strScript, new object[] { strSite }, strSPName, strSPUsername, strSPPassword);
             if (results.Count <= 0 && psEngine.bHadErrors)
             {
                 strErr = psEngine.strErrMsg;
@@ -148,21 +148,21 @@ namespace SharePointPerm
         public bool ProccessAllRoleDefinition(SPSecurableObject Object, ref string strErr)
         {
             bool bRet = true;
-            string test = "";
+            string strScript = "";
 
-            test = "$site = Get-SPSite $args[0]";
-            test = test + "\r\nforeach($Web in $site.AllWebs)";
-            test = test + "\r\n{";
-            test = test + "\r\nif($Web.IsRootWeb)";
-            test = test + "\r\n{";
-            test = test + "\r\nforeach($rd in $Web.RoleDefinitions)";
-            test = test + "\r\n{";
-            test = test + "\r\n\"$($rd.Id)`t$($rd.Name)`t$($rd.BasePermissions)`t$($rd.Type)\"";
-            test = test + "\r\n}";
-            test = test + "\r\n}";
-            test = test + "\r\n}";
+            strScript = "$site = Get-SPSite $args[0]";
+            strScript = strScript + "\r\nforeach($Web in $site.AllWebs)";
+            strScript = strScript + "\r\n{";
+            strScript = strScript + "\r\nif($Web.IsRootWeb)";
+            strScript = strScript + "\r\n{";
+            strScript = strScript + "\r\nforeach($rd in $Web.RoleDefinitions)";
+            strScript = strScript + "\r\n{";
+            strScript = strScript + "\r\n\"$($rd.Id)`t$($rd.Name)`t$($rd.BasePermissions)`t$($rd.Type)\"";
+            strScript = strScript + "\r\n}";
+            strScript = strScript + "\r\n}";
+            strScript = strScript + "\r\n}";
 
-           Collection<PSObject> results = psEngine.ExecuteScriptRemote(test, new object[] { Object.ObjectUrl }, strSPName, strSPUsername, strSPPassword);
+           Collection<PSObject> results = psEngine.ExecuteScriptRemote(strScript, new object[] { Object.ObjectUrl }, strSPName, strSPUsername, strSPPassword);
             if (results.Count <= 0 && psEngine.bHadErrors)
             {
                 strErr = psEngine.strErrMsg;
@@ -198,25 +198,25 @@ namespace SharePointPerm
         public bool ProccessAllUserGroup(SPSecurableObject Object, ref string strErr)
         {
             bool bRet = true;
-            string test = "";
+            string strScript = "";
 
 
-            test = "$site = Get-SPSite $args[0]";
-            test = test + "\r\nforeach($user1 in $site.RootWeb.SiteUsers)";
-            test = test + "\r\n{";
-            test = test + "\r\n\"USER`t $($user1.Name)\"";
-            test = test + "\r\n}";
-            test = test + "\r\nforeach($sitegroup in $site.RootWeb.SiteGroups)";
-            test = test + "\r\n{";
-            test = test + "\r\n$Users=@()";
-            test = test + "\r\nforeach($user in $sitegroup.Users)";
-            test = test + "\r\n{";
-            test = test + "\r\n$Users += $($user.Name) + \";\"";
-            test = test + "\r\n}";
-            test = test + "\r\n\"GROUP`t$($sitegroup.Name)`t$($Users)\"";
-            test = test + "\r\n}";
+            strScript = "$site = Get-SPSite $args[0]";
+            strScript = strScript + "\r\nforeach($user1 in $site.RootWeb.SiteUsers)";
+            strScript = strScript + "\r\n{";
+            strScript = strScript + "\r\n\"USER`t $($user1.Name)\"";
+            strScript = strScript + "\r\n}";
+            strScript = strScript + "\r\nforeach($sitegroup in $site.RootWeb.SiteGroups)";
+            strScript = strScript + "\r\n{";
+            strScript = strScript + "\r\n$Users=@()";
+            strScript = strScript + "\r\nforeach($user in $sitegroup.Users)";
+            strScript = strScript + "\r\n{";
+            strScript = strScript + "\r\n$Users += $($user.Name) + \";\"";
+            strScript = strScript + "\r\n}";
+            strScript = strScript + "\r\n\"GROUP`t$($sitegroup.Name)`t$($Users)\"";
+            strScript = strScript + "\r\n}";
 
-            Collection<PSObject> results = psEngine.ExecuteScriptRemote(test, new object[] { Object.ObjectUrl }, strSPName, strSPUsername, strSPPassword);
+            Collection<PSObject> results = psEngine.ExecuteScriptRemote(strScript, new object[] { Object.ObjectUrl }, strSPName, strSPUsername, strSPPassword);
             if (results.Count <= 0 && psEngine.bHadErrors)
             {
                 strErr = psEngine.strErrMsg;
@@ -278,26 +278,26 @@ namespace SharePointPerm
 
             return l;
         }
-        public int CreateDataTable(ref DataTable m_datatable, object[] strData)
+        public int CreateDataTable(ref DataTable objDataTable, object[] objData)
         {
             int nRet = 0;
             try
             {
-                if (m_datatable == null)
+                if (objDataTable == null)
                 {
-                    m_datatable = new DataTable();
+                    objDataTable = new DataTable();
                 }
-                if (m_datatable.Columns.Count == 0)
+                if (objDataTable.Columns.Count == 0)
                 {
-                    for (int i = 0; i < strData.Count(); i++)
+                    for (int i = 0; i < objData.Count(); i++)
                     {
-                        m_datatable.Columns.Add(new DataColumn());
+                        objDataTable.Columns.Add(new DataColumn());
                     }
                 }
-                DataRow objRow = m_datatable.NewRow();
-                objRow.ItemArray = strData;
-                m_datatable.Rows.Add(objRow);
-                nRet = m_datatable.Rows.Count;
+                DataRow objRow = objDataTable.NewRow();
+                objRow.ItemArray = objData;
+                objDataTable.Rows.Add(objRow);
+                nRet = objDataTable.Rows.Count;
 
             }
             catch (Exception ex)
@@ -310,7 +310,7 @@ namespace SharePointPerm
                                     Int64 nParentPathId,
                                     string stringItemName,
                                     string strFullItemName,
-                                    int m_iScanID,
+                                    int iScanID,
                                     int iFtype,
                                     bool bEveryone,
                                     bool bInherentenceBroken,
@@ -328,10 +328,10 @@ namespace SharePointPerm
                 string empty = "";
                 short bEveryoneExcep = Convert.ToInt16(bEveryone);
                 short nInheritedDBits = Convert.ToInt16(bInherentenceBroken);
-                bool isFile = false;
+                bool bIsFolder = false;
                 if (iFtype == 1)
                 {
-                    isFile = true;
+                    bIsFolder = true;
                 }
 
                 if (iInheritedId == -1 ||
@@ -340,18 +340,18 @@ namespace SharePointPerm
                 iOwnerid == -1 ||
                 iCurrentId == -1 ||
                 m_iSpServerID == -1 ||
-                m_iScanID == -1)
+                iScanID == -1)
                 {
                     bRetError = true;
                 }
                 else
                 {
                     object[] objTable = new object[]{0,-1, m_currDateTime, iSpServerID,  nParentPathId, stringItemName,
-                            m_iScanID,        dtLastAccessDateTime, bEveryoneExcep, nInheritedDBits, iOwnerid,
+                            iScanID,        dtLastAccessDateTime, bEveryoneExcep, nInheritedDBits, iOwnerid,
                             nTotalPermStringID, iInheritedId, nSizeOrType, empty, empty, empty, empty, empty, iDepth, iCurrentId};
                     int nFolderRowCount = 0;
                     int nFileRowCount = 0;
-                    if (isFile)
+                    if (bIsFolder)
                     {
                         nFolderRowCount = CreateDataTable(ref m_objFolderTable, objTable);
                         if (m_objFileTable != null)
@@ -897,14 +897,14 @@ namespace SharePointPerm
             m_objSqlitedb.OpenConnection(strSqlitePath);
             strScanID = nScanId.ToString();
             strScanTime = m_currDateTime.ToString("yyyy-MM-ddTHH:mm:ss");
-            var PBServerOpt = string.Empty;
+            var strSiteCollType = string.Empty;
             if (m_bIsOnline)
             {
-                PBServerOpt = "1";
+                strSiteCollType = "1";
             }
             else
             {
-                PBServerOpt = "0";
+                strSiteCollType = "0";
             }
             string strErr = String.Empty;
             string strQuery = String.Empty;
@@ -971,27 +971,27 @@ namespace SharePointPerm
             else
             {
                 ExecutePSCommand();
-                string strConn = "Set-Item WSMan:localhost\\Client\\trustedhosts -Value $args[0] -Force";
-                psEngine.ExecuteScriptRemote(strConn, new object[] { strSPName }, strSPName, strSPUsername, strSPPassword);
-                strConn = "Set-Item WSMan:\\localhost\\Shell\\MaxMemoryPerShellMB 1024 -Force";
-                psEngine.ExecuteScriptRemote(strConn, null, strSPName, strSPUsername, strSPPassword);
-                strConn = "Set-Service WinRM -StartMode Automatic";
-                psEngine.ExecuteScriptRemote(strConn, null, strSPName, strSPUsername, strSPPassword);
+                string strScript = "Set-Item WSMan:localhost\\Client\\trustedhosts -Value $args[0] -Force";
+                psEngine.ExecuteScriptRemote(strScript, new object[] { strSPName }, strSPName, strSPUsername, strSPPassword);
+                strScript = "Set-Item WSMan:\\localhost\\Shell\\MaxMemoryPerShellMB 1024 -Force";
+                psEngine.ExecuteScriptRemote(strScript, null, strSPName, strSPUsername, strSPPassword);
+                strScript = "Set-Service WinRM -StartMode Automatic";
+                psEngine.ExecuteScriptRemote(strScript, null, strSPName, strSPUsername, strSPPassword);
 
-                strConn = "Add-PSSnapin Microsoft.SharePoint.PowerShell";
-                psEngine.ExecuteScriptRemote(strConn, null, strSPName, strSPUsername, strSPPassword);
+                strScript = "Add-PSSnapin Microsoft.SharePoint.PowerShell";
+                psEngine.ExecuteScriptRemote(strScript, null, strSPName, strSPUsername, strSPPassword);
                 bool bAccesed = false;//This checks atleast one site in the sitecoll is accesible.
                 foreach (string strSiteColl in m_strSiteCollList)
                 {
-                    string StrErr1 = "";
+                    string strSiteErr = "";
                     string strSite = strSiteColl.ToString();
-                    if (ISAccessSP(strSite, ref StrErr1))
+                    if (ISAccessSP(strSite, ref strSiteErr))
                     {
                         bAccesed = true;
                     }
-                    else if (!strErr.Contains(StrErr1))
+                    else if (!strErr.Contains(strSiteErr))
                     {
-                        strErr = strErr + StrErr1;
+                        strErr = strErr + strSiteErr;
                     }
                 }
                 if (!bAccesed)
@@ -1019,7 +1019,7 @@ namespace SharePointPerm
                     int id = -1;
                     strQuery = "EXECUTE [dbo].[sp_GetSiteCollectionIDSP] " +
                                             strScanID + ",N'" +
-                                            UpdateStringBeforeInsertion(Object.ObjectUrl) + "'," + PBServerOpt;
+                                            UpdateStringBeforeInsertion(Object.ObjectUrl) + "'," + strSiteCollType;
                     ObjSqlDB.ExecuteAndRetrieveId(ref id, strQuery);
                     Object.SiteCollectionID = id;
                     Object.CurrentID = 0;//Initially the site collection object will have parentID as 0
@@ -1037,7 +1037,7 @@ namespace SharePointPerm
                     ProccessAllUserGroup(Object, ref strErr);
                     ProccessAllRoleDefinition(Object, ref strErr);
                 }
-                strConn = ("Function GetLocalTime($UTCTime)\r\n"
+                strScript = ("Function GetLocalTime($UTCTime)\r\n"
                             + "                            {\r\n"
                             + "                                $strCurrentTimeZone = (Get-WmiObject win32_timezone).StandardName\r\n"
                             + "                                $TZ = [System.TimeZoneInfo]::FindSystemTimeZoneById($strCurrentTimeZone)\r\n"
@@ -1156,7 +1156,7 @@ namespace SharePointPerm
                             + "                                }\r\n"
                             + "                            }");
 
-                psEngine.ExecuteScriptRemote(strConn, null, strSPName, strSPUsername, strSPPassword);
+                psEngine.ExecuteScriptRemote(strScript, null, strSPName, strSPUsername, strSPPassword);
                 if (ObjSqlDB.IsOpen())
                 {
                     //Clear all ParentPath of the current Scan Id
