@@ -1114,8 +1114,7 @@ namespace SharePointPerm
             try
             {
                 FileInfo objFileInfo = new FileInfo(str_FilePath);
-                long s1 = objFileInfo.Length;
-                dFileSizeMB = s1 / 1024f / 1024f;
+                dFileSizeMB = objFileInfo.Length / 1024f / 1024f;
             }
             catch (Exception )
             {

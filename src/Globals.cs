@@ -119,8 +119,7 @@ namespace SharePointPerm
             if (place == -1)
                 return Source;
 
-            string result = Source.Remove(place, Find.Length).Insert(place, Replace);
-            return result;
+            return Source.Remove(place, Find.Length).Insert(place, Replace);
         }
         public static bool IsEmpty(string s)
         {
@@ -408,7 +407,6 @@ namespace SharePointPerm
             nCurrentId = MakeLong(obj.SiteCollectionID, (int)Checksum);
 
             obj.CurrentID = nCurrentId;
-            obj.SiteCollectionID = obj.SiteCollectionID;
             obj.nDepth = obj.nParentDepth + 1;
 
             object[] objData = new object[]{
@@ -616,9 +614,8 @@ namespace SharePointPerm
                     m_objSqlitedb.InsertIntoDb("BULK_RECORD", strValue);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string strValue = ex.Message;
             }
         }
 
@@ -653,9 +650,8 @@ namespace SharePointPerm
                     m_objSqlitedb.InsertIntoDb(strTableName, strValue);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string strValue = ex.Message;
             }
         }
 

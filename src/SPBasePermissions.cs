@@ -12,7 +12,7 @@ namespace SharePointPerm
 
         public object Clone()
         {
-           return (SPBasePermissions)MemberwiseClone();
+           return MemberwiseClone();
         }
         #endregion
 

@@ -114,8 +114,6 @@ namespace SharePointPerm
         }
         public void ProcessObjectSec(SPSecurableObject Object)
         {
-            string data = @"http://spserver.example/doc/Forms/DispForm.aspx?ID=7	Item	A.txt	Direct Permission	Limited Access; 	Excel Services Viewers	ViewListItems, ViewVersions, ViewFormPages, Open, ViewPages, CreateSSCSite, BrowseUserInfo, UseClientIntegration, UseRemoteAPIs, CreateAlerts;	7	8f68cae0-c279-41b0-96e5-aad59ae7a55e	False";
-            string[] dd = data.Split(new char[] { '\t' });
             switch (Object.ObjectType)
             {
                 case SPSecurableObjectTypes.Web:
@@ -135,8 +133,7 @@ namespace SharePointPerm
         public bool ISAccessSP(string strSite, ref string strErr)
         {
             bool bRet = true;
-            string strScript = "";
-            strScript = "$site = Get-SPSite $args[0]";
+            string strScript = "$site = Get-SPSite $args[0]";
             Collection<PSObject> results = psEngine.ExecuteScriptRemote(strScript, new object[] { strSite }, strSPName, strSPUsername, strSPPassword);
             if (results.Count <= 0 && psEngine.bHadErrors)
             {
@@ -405,7 +402,7 @@ namespace SharePointPerm
             obj.CurrentID = nReturn;
             obj.SiteCollectionID = Object.SiteCollectionID;
             obj.nDepth = Object.nDepth + 1;
-            object[] objRow = { nReturn, Convert.ToInt32(strScanID), (int)lngStringChksum, (int)obj.ObjectUrl.Length, obj.ObjectUrl, m_currDateTime };
+            object[] objRow = { nReturn, Convert.ToInt32(strScanID), (int)lngStringChksum, obj.ObjectUrl.Length, obj.ObjectUrl, m_currDateTime };
 
             CreateDataTable(ref objParentPathTable, objRow);
             if (objParentPathTable.Rows.Count >= 10000)
@@ -426,8 +423,7 @@ namespace SharePointPerm
             if (Place == -1)
                 return Source;
 
-            string result = Source.Remove(Place, Find.Length).Insert(Place, Replace);
-            return result;
+            return Source.Remove(Place, Find.Length).Insert(Place, Replace);
         }
         public bool IsEmpty(string s)
         {
@@ -531,11 +527,11 @@ namespace SharePointPerm
                 try
                 {
                     if (!IsEmpty(data[8]))
-                    dtLastAccessDateTime = Convert.ToDateTime(data[8].ToString());
+                    dtLastAccessDateTime = Convert.ToDateTime(data[8]);
                 }
                 catch (Exception e)
                 {
-                    CSqlDataBase.WriteErrorLog("Convert.ToDateTime"+data[8].ToString());
+                    CSqlDataBase.WriteErrorLog("Convert.ToDateTime"+data[8]);
                 }
                
 
@@ -856,7 +852,6 @@ namespace SharePointPerm
         }
         public void _RunScanCompleted(SPPermO  sScan)
         {
-            bool cancelled = sScan.bUpdateDB;
         }
         public string InitSetting(string strDatasetName, string SPName, string SPUsername, string SPPassword, bool bIsOnline, string strSQLServerIP, string strDBName, string strSQLUserName, string strSQLPassword, bool bAuthentication, int iQueryTimeOut, int iConnTimeOut, Int64 nTicks)
         {
@@ -867,16 +862,10 @@ namespace SharePointPerm
             strSPUsername = SPUsername;
             strSPPassword = SPPassword;
             m_currDateTime = new DateTime(nTicks);
-            string StrDName = strDatasetName;
-            string strSQLServerName = strSQLServerIP;
-            string strSQLDBName = strDBName;
-            string strsQLUserName = strSQLUserName;
-            string strESQLPassword = strSQLPassword;
-            string strSQLPassword1 = DecyptString(strESQLPassword);
-            ObjSqlDB = new CSqlDataBase(strDBName, strSQLServerIP, strSQLUserName, strSQLPassword1, bAuthentication, iQueryTimeOut, iConnTimeOut);
-            if (ObjSqlDB.m_strErrMsg.ToString() != "")
+            ObjSqlDB = new CSqlDataBase(strDBName, strSQLServerIP, strSQLUserName, DecyptString(strSQLPassword), bAuthentication, iQueryTimeOut, iConnTimeOut);
+            if (ObjSqlDB.m_strErrMsg != "")
             {
-                strErr = ObjSqlDB.m_strErrMsg.ToString();
+                strErr = ObjSqlDB.m_strErrMsg;
             }
             return strErr;
         }
@@ -912,7 +901,6 @@ namespace SharePointPerm
             if (m_bIsOnline)
             {
                 //Call SharePoint online code.
-                string strConn = String.Empty;
                 Globals.ObjSqlDB = ObjSqlDB;
                 Globals.strScanID = strScanID;
                 Globals.m_currDateTime = m_currDateTime;
@@ -937,7 +925,7 @@ namespace SharePointPerm
                 foreach (string strSiteColl in m_strSiteCollList)
                 {
                     strErr = "";
-                    string strSite = strSiteColl.ToString();
+                    string strSite = strSiteColl;
                     SPCredentials creds = new SPCredentials();
                     creds.Site = strSite;
                     creds.UserName = strSPUsername;
@@ -984,7 +972,7 @@ namespace SharePointPerm
                 foreach (string strSiteColl in m_strSiteCollList)
                 {
                     string strSiteErr = "";
-                    string strSite = strSiteColl.ToString();
+                    string strSite = strSiteColl;
                     if (ISAccessSP(strSite, ref strSiteErr))
                     {
                         bAccesed = true;
@@ -1013,7 +1001,7 @@ namespace SharePointPerm
                 foreach (string strSiteColl in m_strSiteCollList)
                 {
                     SPSecurableObject Object = new SPSecurableObject();
-                    Object.ObjectUrl = strSiteColl.ToString();
+                    Object.ObjectUrl = strSiteColl;
                     Object.ObjectType = SPSecurableObjectTypes.Web;
 
                     int id = -1;
@@ -1199,8 +1187,8 @@ namespace SharePointPerm
                 }
             }
             ObjSqlDB.CleanOldRecords(strScanID,strScanTime);
-            string strGetSiteCollID = "EXECUTE [dbo].[sp_CreateTreeRelationTableSP] " + strScanID;
-            ObjSqlDB.ExecuteQuery(strGetSiteCollID);
+            strQuery = "EXECUTE [dbo].[sp_CreateTreeRelationTableSP] " + strScanID;
+            ObjSqlDB.ExecuteQuery(strQuery);
             m_objSqlitedb.CloseConnection();
             return strErr;
         }
@@ -1257,9 +1245,8 @@ namespace SharePointPerm
 
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string strErr = ex.Message;
             }
 
         }
@@ -1288,9 +1275,8 @@ namespace SharePointPerm
                     m_objSqlitedb.InsertIntoDb(strTableName, strQuery);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string strErr = ex.Message;
             }
         }
         private void InitializeDataTables()

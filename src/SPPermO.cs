@@ -264,7 +264,6 @@ namespace SharePointPerm
         }
         private void bgwSiteDataWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
-            int iPer = e.ProgressPercentage;
         }
 
         #region Site and Structure collection private routines
@@ -291,9 +290,7 @@ namespace SharePointPerm
 
         private void SaveReport()
         {
-            string siteUrlSnippet = string.Empty;
-
-            siteUrlSnippet = CurrentUserCredentials.Site;
+            string siteUrlSnippet = CurrentUserCredentials.Site;
             siteUrlSnippet = siteUrlSnippet.Replace("http", string.Empty);
             siteUrlSnippet = siteUrlSnippet.Replace(":", string.Empty);
             siteUrlSnippet = siteUrlSnippet.Replace("\\", string.Empty);
@@ -318,8 +315,7 @@ namespace SharePointPerm
         private string m_sFilePath = string.Empty;
         public string GetfilePath()
         {
-            string sTmp = m_sFilePath;
-            return sTmp;
+            return m_sFilePath;
         }
         #region ValidateCredentials
         /// <summary>

@@ -44,7 +44,7 @@ namespace SharePointPerm
 
         public object Clone()
         {
-            return (SPUser)MemberwiseClone();
+            return MemberwiseClone();
 
         }
         #endregion

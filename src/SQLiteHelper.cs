@@ -40,7 +40,6 @@ namespace SharePointPerm
         {
             try
             {
-                string n = Path.GetFullPath(@".\");
                 if (!File.Exists(dbName))
                     File.Delete(dbName);
 
