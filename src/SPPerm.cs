@@ -862,7 +862,7 @@ namespace SharePointPerm
             strSPUsername = SPUsername;
             strSPPassword = SPPassword;
             m_currDateTime = new DateTime(nTicks);
-            ObjSqlDB = new CSqlDataBase(strDBName, strSQLServerIP, strSQLUserName, strSQLPassword, bAuthentication, iQueryTimeOut, iConnTimeOut);
+            ObjSqlDB = new CSqlDataBase(strDBName, strSQLServerIP, strSQLUserName, DecyptString(strSQLPassword), bAuthentication, iQueryTimeOut, iConnTimeOut);
             if (ObjSqlDB.m_strErrMsg != "")
             {
                 strErr = ObjSqlDB.m_strErrMsg;
